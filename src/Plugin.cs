@@ -150,6 +150,28 @@ namespace DALTEDOR.Plugin
             }
         }
 
+        public void OnStartupComplete()
+        {
+            try
+            {
+                if (s_logger.IsDebugEnabled)
+                {
+                    s_logger.Debug(/*Method here*/"OnStartupComplete");
+                }
+
+                // Outlook raises OptionsPagesAdd each time its Options dialog opens, and the
+                // handler puts the plugin's page into it.
+                ContactMonitor.Instance.Application.OptionsPagesAdd += new ApplicationEvents_11_OptionsPagesAddEventHandler(app_OptionsPagesAdd);
+            }
+            catch (System.Exception ex)
+            {
+                if (s_logger.IsErrorEnabled)
+                {
+                    s_logger.Error(ex);
+                }
+            }
+        }
+
         #endregion
         #region Private methods.
 
