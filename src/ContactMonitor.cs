@@ -615,7 +615,7 @@ namespace DALTEDOR.Plugin
             }
             // Each folder is released after its subtree has been visited. The Folder wrapper built
             // from it reads what it needs in its constructor.
-            Marshal.ReleaseComObject(folder);
+            if(Marshal.IsComObject(folder)) Marshal.ReleaseComObject(folder);
             folder = folders.GetNext();
           }
         }
@@ -626,7 +626,7 @@ namespace DALTEDOR.Plugin
 
         // The collection passed in is released here, including the folder.Folders collections
         // created by the recursive calls.
-        Marshal.ReleaseComObject(folders);
+        if(Marshal.IsComObject(folders)) Marshal.ReleaseComObject(folders);
       }
       catch(Exception exc)
       {
@@ -750,7 +750,7 @@ namespace DALTEDOR.Plugin
             }
             // The folder is released after recursion, so the COM object stays valid while its
             // Folders collection is used.
-            Marshal.ReleaseComObject(folder);
+            if(Marshal.IsComObject(folder)) Marshal.ReleaseComObject(folder);
             folder = folders.GetNext();
           }
         }
@@ -759,7 +759,7 @@ namespace DALTEDOR.Plugin
           if(s_logger.IsErrorEnabled) s_logger.Error(exc);
         }
 
-        Marshal.ReleaseComObject(folders);
+        if(Marshal.IsComObject(folders)) Marshal.ReleaseComObject(folders);
       }
       catch(Exception exc)
       {
