@@ -108,7 +108,7 @@ namespace DALTEDOR.Plugin.Omega {
             try {
                 // If the form's handle was created on another thread, the call is reposted there,
                 // because Windows Forms controls may only be touched on the thread that owns them.
-                if (InvokeRequired) {
+                if (InvokeRequired && IsHandleCreated) {
                     BeginInvoke(new ShowFormDelegate(PickUpFormShow), new object[] { o });
                     return;
                 }
@@ -139,7 +139,7 @@ namespace DALTEDOR.Plugin.Omega {
         /// <param name="o">arguments</param>
         private void PickUpFormHide(object o) {
             try {
-                if (InvokeRequired) {
+                if (InvokeRequired && IsHandleCreated) {
                     BeginInvoke(new ShowFormDelegate(PickUpFormHide), new object[] { o });
                     return;
                 }
