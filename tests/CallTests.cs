@@ -1,0 +1,87 @@
+using System.Collections.Generic;
+using DALTEDOR.Plugin.Omega;
+using DALTEDOR.Plugin.Properties;
+using JulMar.Atapi;
+using Microsoft.Office.Interop.Outlook;
+using Xunit;
+
+namespace DALTEDOR.Plugin.Tests
+{
+    [Collection("AddIn")]
+    public class CallTests
+    {
+        private readonly AddInFixture m_addIn;
+
+        public CallTests(AddInFixture addIn)
+        {
+            m_addIn = addIn;
+        }
+
+        private static bool IsCached(string number)
+        {
+            Dictionary<Contact, Folder> found;
+            return ContactMonitor.Instance.FindContactsByNumber(number, out found);
+        }
+
+        [Fact]
+        public void StartCachesContactFoldersOutsideDeletedItemsAndMonitorsOmegaLines()
+        {
+            Assert.True(IsCached("+420601111222"));
+            Assert.True(IsCached("602333444"));
+            Assert.False(IsCached("603555666"));
+
+            int from = m_addIn.OutputLength;
+            TapiManager.Ring(AddInFixture.OtherLine, "602333444");
+            Assert.False(m_addIn.WaitForOutput(from, "Contact card", 1000));
+        }
+
+        [Fact]
+        public void KnownCallerOpensContactCardUnlessListeningIsOff()
+        {
+            int from = m_addIn.OutputLength;
+            TapiManager.Ring(AddInFixture.OmegaLine, "+420601 111222");
+            Assert.True(m_addIn.WaitForOutput(from, "Contact card: Alice Novak"));
+
+            Settings.Default.Listen = false;
+            try
+            {
+                from = m_addIn.OutputLength;
+                TapiManager.Ring(AddInFixture.OmegaLine, "602333444");
+                Assert.False(m_addIn.WaitForOutput(from, "Contact card", 1000));
+            }
+            finally
+            {
+                Settings.Default.Listen = true;
+            }
+        }
+
+        [Fact]
+        public void ContactSavedOrChangedAfterStartIsFoundOnNextCall()
+        {
+            MAPIFolder contacts = m_addIn.NameSpace.GetDefaultFolder(OlDefaultFolders.olFolderContacts);
+            ContactItem added = m_addIn.AddContact(contacts, "Dana Added", "604777888");
+            int from = m_addIn.OutputLength;
+            TapiManager.Ring(AddInFixture.OmegaLine, "604777888");
+            Assert.True(m_addIn.WaitForOutput(from, "Contact card: Dana Added"));
+
+            added.BusinessTelephoneNumber = "604000111";
+            added.Save();
+            from = m_addIn.OutputLength;
+            TapiManager.Ring(AddInFixture.OmegaLine, "604000111");
+            Assert.True(m_addIn.WaitForOutput(from, "Contact card: Dana Added"));
+        }
+
+        [Fact]
+        public void DialtoneShowsPickUpFormAndLeavingItHidesItEveryTime()
+        {
+            for (int i = 0; i < 2; i++)
+            {
+                TapiCall call = TapiManager.OffHook(AddInFixture.OmegaLine);
+                Assert.True(AddInFixture.WaitUntil(() => PickUpForm.Instance.Visible));
+                call.ChangeState(CallState.Connected);
+                Assert.True(AddInFixture.WaitUntil(() => !PickUpForm.Instance.Visible));
+                call.ChangeState(CallState.Idle);
+            }
+        }
+    }
+}
