@@ -28,9 +28,12 @@ namespace DALTEDOR.Plugin.Tests
         public readonly NameSpace NameSpace;
         private readonly Connect m_connect;
         private readonly StringWriter m_output = new StringWriter();
+        private readonly string m_configHome = Path.Combine(Path.GetTempPath(), "plugin-tests-" + Guid.NewGuid().ToString("N"));
 
         public AddInFixture()
         {
+            // A per-user folder of this run's own, so the add-in starts here for the first time.
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", m_configHome);
             Settings.Default.Reset();
             Console.SetOut(TextWriter.Synchronized(m_output));
             NameSpace = Application.GetNamespace("MAPI");
@@ -91,6 +94,7 @@ namespace DALTEDOR.Plugin.Tests
             Array custom = new object[0];
             m_connect.OnBeginShutdown(ref custom);
             m_connect.OnDisconnection(ext_DisconnectMode.ext_dm_HostShutdown, ref custom);
+            Directory.Delete(m_configHome, true);
         }
     }
 }
