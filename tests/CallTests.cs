@@ -56,7 +56,7 @@ namespace DALTEDOR.Plugin.Tests
         }
 
         [Fact]
-        public void ContactSavedOrChangedAfterStartIsFoundOnNextCall()
+        public void ContactSavedChangedOrDeletedAfterStartIsCurrentOnNextCall()
         {
             MAPIFolder contacts = m_addIn.NameSpace.GetDefaultFolder(OlDefaultFolders.olFolderContacts);
             ContactItem added = m_addIn.AddContact(contacts, "Dana Added", "604777888");
@@ -69,6 +69,19 @@ namespace DALTEDOR.Plugin.Tests
             from = m_addIn.OutputLength;
             TapiManager.Ring(AddInFixture.OmegaLine, "604000111");
             Assert.True(m_addIn.WaitForOutput(from, "Contact card: Dana Added"));
+
+            // A contact deleted in Outlook is dropped from the cache when its card is to open.
+            added.Delete();
+            Settings.Default.NoUserFoundNotification = false;
+            try
+            {
+                TapiManager.Ring(AddInFixture.OmegaLine, "604000111");
+                Assert.True(AddInFixture.WaitUntil(() => !IsCached("604000111")));
+            }
+            finally
+            {
+                Settings.Default.NoUserFoundNotification = true;
+            }
         }
 
         [Fact]
