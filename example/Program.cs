@@ -60,7 +60,10 @@ namespace OutlookHost
             switch (verb)
             {
                 case "contact":
-                    return fields.Length == 3 && SaveContact(fields);
+                    if (fields.Length != 3)
+                        return false;
+                    SaveContact(fields);
+                    return true;
                 case "number":
                     if (contact == null || fields.Length != 2)
                         return false;
@@ -73,8 +76,10 @@ namespace OutlookHost
                     contact.Delete();
                     return true;
                 case "ring":
-                    s_call = fields.Length == 1 ? TapiManager.Ring(LineName, fields[0].Trim()) : s_call;
-                    return fields.Length == 1;
+                    if (fields.Length != 1)
+                        return false;
+                    s_call = TapiManager.Ring(LineName, fields[0].Trim());
+                    return true;
                 case "answer":
                 case "hangup":
                     if (s_call == null)
@@ -99,7 +104,7 @@ namespace OutlookHost
         /// <summary>
         /// Saves a contact from "folder path; full name; number", making missing folders.
         /// </summary>
-        private static bool SaveContact(string[] fields)
+        private static void SaveContact(string[] fields)
         {
             MAPIFolder folder = s_namespace.Folders.GetFirst();
             foreach (string name in fields[0].Trim().Split('/'))
@@ -114,7 +119,6 @@ namespace OutlookHost
             contact.FullName = fields[1].Trim();
             contact.BusinessTelephoneNumber = fields[2].Trim();
             contact.Save();
-            return true;
         }
 
         private static ContactItem FindContact(MAPIFolder folder, string fullName)
