@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Windows.Forms;
 using DALTEDOR.Plugin.Omega;
 using DALTEDOR.Plugin.Properties;
 using JulMar.Atapi;
@@ -90,10 +91,15 @@ namespace DALTEDOR.Plugin.Tests
             for (int i = 0; i < 2; i++)
             {
                 TapiCall call = TapiManager.OffHook(AddInFixture.OmegaLine);
-                Assert.True(AddInFixture.WaitUntil(() => PickUpForm.Instance.Visible));
+                // The popup is up once its window is made and belongs to the popup's own thread;
+                // under Mono it reads as visible a moment before that.
+                Assert.True(AddInFixture.WaitUntil(() => PickUpForm.Instance.Visible && PickUpForm.Instance.Created && PickUpForm.Instance.InvokeRequired));
                 call.ChangeState(CallState.Connected);
                 Assert.True(AddInFixture.WaitUntil(() => !PickUpForm.Instance.Visible));
                 call.ChangeState(CallState.Idle);
+                // It is gone once ShowDialog has returned on its thread; under Mono that destroys
+                // the window and then sets DialogResult, which would close the next popup early.
+                Assert.True(AddInFixture.WaitUntil(() => !PickUpForm.Instance.IsHandleCreated && PickUpForm.Instance.DialogResult == DialogResult.Cancel));
             }
         }
     }
