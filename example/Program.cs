@@ -92,6 +92,7 @@ namespace OutlookHost
                 case "options":
                     using (OptionsDialog dialog = new OptionsDialog(s_application))
                         dialog.ShowDialog();
+                    System.Windows.Forms.Application.DoEvents();
                     return true;
                 case "journal":
                     foreach (JournalItem item in s_namespace.GetDefaultFolder(OlDefaultFolders.olFolderJournal).Items)
