@@ -37,20 +37,20 @@ namespace DALTEDOR.Plugin
         {
             try
             {
+                // The logger is taken before Plugin.Instance.Initialize, so it exists for the catch
+                // below and for the host's later calls even if Initialize throws. It writes
+                // through the log4net configuration that Initialize sets up.
+                s_logger = LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
+
                 // Retrieve the static instance of the plugin (this forces a construction of one if not yet constructed)
                 // and give it a chance to perform any intialization. The order is critical here.
                 Plugin.Instance.Initialize();
 
-                // The logger is created only after Plugin.Instance.Initialize has run. If
-                // Initialize throws, s_logger stays null, and the catch below then logs nothing.
-                s_logger = LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
                 if (s_logger.IsDebugEnabled)
                     s_logger.Debug("Constructor");
             }
             catch(Exception e)
             {
-                // The null check is needed because an exception from Initialize reaches here
-                // before the logger exists.
                 if (s_logger != null && s_logger.IsErrorEnabled)
                     s_logger.Error(e);
             }
@@ -91,8 +91,6 @@ namespace DALTEDOR.Plugin
         /// <param name="custom">State array</param>
         public void OnAddInsUpdate(ref Array custom)
         {
-            // s_logger is null if construction failed before the logger was created, and then this
-            // call throws.
             if (s_logger.IsDebugEnabled)
                 s_logger.Debug("OnAddInsUpdate");
         }

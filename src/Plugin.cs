@@ -40,6 +40,10 @@ namespace DALTEDOR.Plugin
         {
             try
             {
+                // The logger is taken first, so the catch block below can log whatever fails. It
+                // writes through the configuration that log4net gets further down.
+                s_logger = log4net.LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
+
                 // The order matters. The plugin data has to exist before ApplicationInformation
                 // can report the configuration path, and that path is needed to configure log4net.
                 m_pluginData = new DALTEDOR.Plugin.Omega.OmegaPluginData();
@@ -50,10 +54,6 @@ namespace DALTEDOR.Plugin
                 // Check for appconfg.xml
                 FileInfo fileInfo = new FileInfo(ApplicationInformation.Instance.AppConfigPath);
                 log4net.Config.XmlConfigurator.ConfigureAndWatch(fileInfo);
-
-                // The logger is created only after log4net is configured. If anything above
-                // throws, s_logger is still null and the catch block itself fails.
-                s_logger = log4net.LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
                 if (s_logger.IsDebugEnabled)
                 {

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -51,6 +52,27 @@ namespace DALTEDOR.Plugin.Tests
         {
             string defaultConfig = Path.Combine(Path.GetDirectoryName(typeof(Plugin).Assembly.Location), "client.config");
             Assert.Equal(File.ReadAllText(defaultConfig), File.ReadAllText(ApplicationInformation.Instance.AppConfigPath));
+
+            // Where the per-user folder can't be made, the add-in still loads and unloads in
+            // Outlook, here the example host in a process of its own.
+            string host = Path.Combine(Path.GetDirectoryName(defaultConfig), "..", "..", "..", "..", "example", "bin", "Debug", "net48", "OutlookHost.exe");
+            string notAFolder = Path.GetTempFileName();
+            ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + host + "\"") { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
+            start.EnvironmentVariables["XDG_CONFIG_HOME"] = notAFolder;
+            try
+            {
+                using (Process process = Process.Start(start))
+                {
+                    process.StandardInput.WriteLine("quit");
+                    Assert.StartsWith("Commands:", process.StandardOutput.ReadToEnd());
+                    Assert.True(process.WaitForExit(30000));
+                    Assert.Equal(0, process.ExitCode);
+                }
+            }
+            finally
+            {
+                File.Delete(notAFolder);
+            }
         }
 
         [Fact]
