@@ -706,7 +706,9 @@ namespace DALTEDOR.Plugin
             try
             {
               Folder f = null;
-              if(folder.DefaultItemType == Outlook.OlItemType.olContactItem)
+              // An excluded folder is skipped with its whole subtree, as in GetContactFolders.
+              bool disabled = m_disabledFoldersIds.Contains(folder.EntryID);
+              if(!disabled && folder.DefaultItemType == Outlook.OlItemType.olContactItem)
               {
                 if(s_logger.IsDebugEnabled) s_logger.DebugFormat("Update for contact folder: name = {0}",folder.Name);
                 string key = Folder.CreateKey(folder.EntryID,folder.StoreID);
@@ -740,9 +742,10 @@ namespace DALTEDOR.Plugin
                   UnlockReaderWriterLock(true);
                 }
               }
-              // Subfolders are visited for every folder, including non-contact ones and ones that
-              // are already cached.
-              UpdateContactFolders(folder.Folders,entryIds);
+              // Subfolders are visited for every folder that is not excluded, including non-contact
+              // ones and ones that are already cached.
+              if(!disabled)
+                UpdateContactFolders(folder.Folders,entryIds);
             }
             catch(Exception exc)
             {

@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.Reflection;
 using System.Windows.Forms;
 using DALTEDOR.Plugin.Omega;
 using DALTEDOR.Plugin.Properties;
@@ -83,6 +85,22 @@ namespace DALTEDOR.Plugin.Tests
             {
                 Settings.Default.NoUserFoundNotification = true;
             }
+
+            // The periodic folder pass finds a new contact folder, whose contacts Outlook's own
+            // search finds until the periodic contacts pass loads them, and none under Deleted Items.
+            m_addIn.AddContact(contacts.Folders.Add("Periodic", OlDefaultFolders.olFolderContacts), "Eva Periodic", "604222333");
+            RunPass("UpdateContactFolders");
+            from = m_addIn.OutputLength;
+            TapiManager.Ring(AddInFixture.OmegaLine, "604222333");
+            Assert.True(m_addIn.WaitForOutput(from, "Contact card: Eva Periodic"));
+            RunPass("ReloadContacts");
+            Assert.True(IsCached("604222333"));
+            Assert.False(IsCached("603555666"));
+        }
+
+        private static void RunPass(string name)
+        {
+            typeof(ContactMonitor).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance, null, Type.EmptyTypes, null).Invoke(ContactMonitor.Instance, null);
         }
 
         [Fact]
