@@ -281,10 +281,10 @@ namespace DALTEDOR.Plugin
                     if (callInfo.Contact != null)
                     {
                         contact = callInfo.Contact;
-                        // The indexer throws KeyNotFoundException if the remembered contact is not
-                        // in the dictionary. The outer catch then returns ContactNotFound.
-                        folder = contactsWithFolders[callInfo.Contact];
-                        valid = ContactMonitor.Instance.IsContactValid(contact, folder);
+                        // The remembered contact counts only with a folder from the lookup; else it
+                        // is not valid and the Outlook search below runs.
+                        valid = contactsWithFolders.TryGetValue(callInfo.Contact, out folder)
+                            && ContactMonitor.Instance.IsContactValid(contact, folder);
                         contactAvailable = true;
 
                         if (s_logger.IsDebugEnabled)
