@@ -117,14 +117,14 @@ namespace DALTEDOR.Plugin
             {
                 // Shutdown runs in reverse order of OnConnection. Monitoring is stopped first, so
                 // no handler runs against finalized monitors.
+                m_tapiMonitor.StopMonitoring();
+                m_tapiMonitor.CallChangedState -= m_tapiMonitor_CallChangedState;
+                m_tapiMonitor.Finalize();
+
                 ContactMonitor.Instance.StopContactsMonitoring();
                 ContactMonitor.Instance.StopFolderMonitoring();
                 ContactMonitor.Instance.StopMonitoring();
                 ContactMonitor.Instance.Finalize();
-
-                m_tapiMonitor.StopMonitoring();
-                m_tapiMonitor.CallChangedState -= m_tapiMonitor_CallChangedState;
-                m_tapiMonitor.Finalize();
 
             }
             catch (System.Exception ex)
