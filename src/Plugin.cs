@@ -498,11 +498,9 @@ namespace DALTEDOR.Plugin
             }
             catch (System.Exception ex)
             {
-                // Exceptions here are logged only at debug level, so with a normal log level they
-                // pass silently.
-                if( s_logger.IsDebugEnabled )
+                if( s_logger.IsErrorEnabled )
                 {
-                    s_logger.Debug(ex);
+                    s_logger.Error(ex);
                 }
             }
             
