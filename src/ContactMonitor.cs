@@ -790,8 +790,8 @@ namespace DALTEDOR.Plugin
         if(String.IsNullOrEmpty(number))
           return false;
         // Clearing the flag makes background reloads and traversals stop at their next check, so
-        // the lookup gets the lock quickly. It is set back to true below only if no exception
-        // escapes first.
+        // the lookup gets the lock quickly. It is set back to true below, also when the lock
+        // times out.
         m_operationsEnabled = false;
         LockReaderWriterLock(false);
         try
@@ -835,6 +835,7 @@ namespace DALTEDOR.Plugin
       }
       catch(Exception exc)
       {
+        m_operationsEnabled = true;
         if(s_logger.IsErrorEnabled) s_logger.Error(exc);
       }
       return found;
@@ -887,6 +888,7 @@ namespace DALTEDOR.Plugin
       }
       catch(Exception exc)
       {
+        m_operationsEnabled = true;
         if(s_logger.IsErrorEnabled) s_logger.Error(exc);
       }
       return false;
