@@ -1205,9 +1205,9 @@ namespace DALTEDOR.Plugin
     /// are pointing to the same Outlook folder; otherwise - false</returns>
     private bool IsContactFolderValid(ContactItem item, Folder folder)
     {
-      // The result starts as true and stays true when the check itself throws, including when the
-      // item is not a ContactItem.
-      bool result = true;
+      // The result starts as false and stays false when the check itself throws, including when
+      // the item is not a ContactItem.
+      bool result = false;
       try
       {
         if(s_logger.IsDebugEnabled) s_logger.DebugFormat("IsContactFolderValid: item.FullName = {0}", item.FullName);
