@@ -301,6 +301,9 @@ namespace DALTEDOR.Plugin
                 // Persists the user settings so that Init reads these values the next time the
                 // page is built.
                 DALTEDOR.Plugin.Properties.Settings.Default.Save();
+
+                // Only a page whose settings were saved reports itself clean.
+                this.m_dirty = false;
                 }
             catch (System.Exception err)
                 {
@@ -315,10 +318,6 @@ namespace DALTEDOR.Plugin
                 s_logger.DebugFormat("Listen: {0}", DALTEDOR.Plugin.Properties.Settings.Default.Listen);
                 s_logger.DebugFormat("NoUserFoundNotification: {0}", DALTEDOR.Plugin.Properties.Settings.Default.NoUserFoundNotification);
                 }
-            
-            // This lies outside the try, so the page reports itself clean whether or not saving
-            // succeeded.
-            this.m_dirty = false;
             }
 
         /// <summary>
