@@ -14,11 +14,10 @@ namespace DALTEDOR.Plugin
     public class Contact
     {
         /// <summary>
-        /// Static yet assigned in every constructor, so it is null until the first Contact is
-        /// built; the static UpdateContact logs through it and needs at least one instance to exist
-        /// before it is called.
+        /// Static and assigned again in every constructor; it is set from the start, because the
+        /// static UpdateContact logs through it even before the first Contact is built.
         /// </summary>
-        private static ILog s_logger;
+        private static ILog s_logger = log4net.LogManager.GetLogger(typeof(Contact));
         private readonly string m_entryId;
         private readonly string m_storeId;
 
