@@ -110,7 +110,7 @@ namespace DALTEDOR.Plugin
                 CallInfo call = new CallInfo(e.Call);
                 // Indexer assignment, so an id that shows up again replaces the earlier entry
                 // instead of throwing.
-                m_calls[(Int64)e.Call.Id] = call;
+                m_calls[e.Call.Id] = call;
             }
             catch (Exception ex)
             {
@@ -129,42 +129,42 @@ namespace DALTEDOR.Plugin
                 CallInfo callInfo = null;
                 // A state change may arrive for a call that was never announced as new, so an
                 // entry is created here as well; after this block the id is always present.
-                if (m_calls.ContainsKey((Int64)e.Call.Id))
+                if (m_calls.ContainsKey(e.Call.Id))
                 {
-                    callInfo = m_calls[(Int64)e.Call.Id];
+                    callInfo = m_calls[e.Call.Id];
                     callInfo.Args = e;
                 } 
                 else 
                 {
                     callInfo = new CallInfo(e.Call);
                     callInfo.Args = e;
-                    m_calls[(Int64)e.Call.Id] = callInfo;
+                    m_calls[e.Call.Id] = callInfo;
                 }
                 
                 switch (e.CallState)
                 {
                     case CallState.Offering:
-                        if (m_calls.ContainsKey((Int64)e.Call.Id))
+                        if (m_calls.ContainsKey(e.Call.Id))
                         {
-                            callInfo = m_calls[(Int64)e.Call.Id];
+                            callInfo = m_calls[e.Call.Id];
                             callInfo.Incoming = true;
                         }
                         break;
                     case CallState.Connected:
-                        if (m_calls.ContainsKey((Int64)e.Call.Id))
+                        if (m_calls.ContainsKey(e.Call.Id))
                         {
-                            callInfo = m_calls[(Int64)e.Call.Id];
+                            callInfo = m_calls[e.Call.Id];
                             callInfo.WasConnected = true;
                         }
                         break;
                     // The entry is removed before the subscribers run, yet callInfo still refers
                     // to it, so handlers get the final state of an ended call.
                     case CallState.Idle:
-                        if (m_calls.ContainsKey((Int64)e.Call.Id))
+                        if (m_calls.ContainsKey(e.Call.Id))
                         {
                             if (s_logger.IsDebugEnabled)
                                 s_logger.DebugFormat("m_tapiManager_CallStateChanged: removing call from collection. call.Id = 0x{0:x}", e.Call.Id);
-                            m_calls.Remove((Int64)e.Call.Id);
+                            m_calls.Remove(e.Call.Id);
                         }
                         break;
                     default:
