@@ -911,14 +911,14 @@ namespace DALTEDOR.Plugin
           {
             // This flag is true when the folder must be released here. It is false for contact
             // folders kept in m_list, which hold their own reference to the COM object.
-            bool addedToList = true;
+            bool releaseFolder = true;
             try
             {
               if(folder.DefaultItemType == Outlook.OlItemType.olContactItem)
               {
                 if(s_logger.IsDebugEnabled) s_logger.DebugFormat("Contact folder added to list, name = {0}",folder.Name);
                 m_list.Add(folder);
-                addedToList = false;
+                releaseFolder = false;
               }
 
               // Subfolders are searched whether or not this folder holds contacts.
@@ -929,7 +929,7 @@ namespace DALTEDOR.Plugin
               if(s_logger.IsErrorEnabled) s_logger.Error(exc);
             }
 
-            if(addedToList)
+            if(releaseFolder)
               Marshal.ReleaseComObject(folder);
 
             folder = folders.GetNext();
@@ -967,14 +967,14 @@ namespace DALTEDOR.Plugin
           {
             // True means release the folder after the recursion. Contact folders stored in m_list
             // must stay alive and are not released.
-            bool addedToList = true;
+            bool releaseFolder = true;
             try
             {
               if(folder.DefaultItemType == Outlook.OlItemType.olContactItem)
               {
                 if(s_logger.IsDebugEnabled) s_logger.DebugFormat("Contact folder added to list, name = {0}",folder.Name);
                 m_list.Add(folder);
-                addedToList = false;
+                releaseFolder = false;
               }
 
               GetContactFolders(folder);
@@ -984,7 +984,7 @@ namespace DALTEDOR.Plugin
               if(s_logger.IsErrorEnabled) s_logger.Error(exc);
             }
 
-            if(addedToList)
+            if(releaseFolder)
               Marshal.ReleaseComObject(folder);
 
             folder = folders.GetNext();
