@@ -80,7 +80,7 @@ namespace DALTEDOR.Plugin {
 		/// </summary>
 		public string AppConfigPath
 		{
-			get { return ConfigFolder + @"\" + CompanyName + @"\" + ApplicationName + @"\" + ConfigurationFilename; ; }
+			get { return ConfigFolder + @"\" + CompanyName + @"\" + ApplicationName + @"\" + ConfigurationFilename; }
 		}
 
         /// <summary>
