@@ -245,8 +245,7 @@ namespace DALTEDOR.Plugin
       try
       {
         // The EntryID is recorded so that the traversal skips this folder and its whole subtree.
-        Outlook.MAPIFolder folder = null;
-        folder = m_namespace.GetDefaultFolder(type);
+        Outlook.MAPIFolder folder = m_namespace.GetDefaultFolder(type);
         if(null != folder)
           m_disabledFoldersIds.Add(folder.EntryID);
         if(Marshal.IsComObject(folder)) Marshal.ReleaseComObject(folder);
@@ -705,7 +704,6 @@ namespace DALTEDOR.Plugin
           {
             try
             {
-              Folder f = null;
               // An excluded folder is skipped with its whole subtree, as in GetContactFolders.
               bool disabled = m_disabledFoldersIds.Contains(folder.EntryID);
               if(!disabled && folder.DefaultItemType == Outlook.OlItemType.olContactItem)
@@ -729,8 +727,7 @@ namespace DALTEDOR.Plugin
                   else
                   {
                     if(s_logger.IsDebugEnabled) s_logger.DebugFormat("New folder was found and will be added to folder collection. Folder name is '{0}'",folder.Name);
-                    f = new Folder(folder);
-                    m_folders[key] = f;
+                    m_folders[key] = new Folder(folder);
                   }
                 }
                 catch(Exception exc)
@@ -1125,8 +1122,7 @@ namespace DALTEDOR.Plugin
       {
         // GetItemFromID throws a COMException when the entry no longer exists, and that is handled
         // below.
-        object item = m_namespace.GetItemFromID(contact.EntryId, contact.StoreId);
-        ContactItem contactItem = item as ContactItem;
+        ContactItem contactItem = m_namespace.GetItemFromID(contact.EntryId, contact.StoreId) as ContactItem;
         // The contact is treated as valid only if its parent folder path matches the cached
         // folder. Contacts moved to another folder are reported as not found.
         bool valid = IsContactFolderValid(contactItem, folder);
@@ -1185,8 +1181,7 @@ namespace DALTEDOR.Plugin
       try
       {
         // Lookup failures are logged, and the method then returns false.
-        object item = m_namespace.GetItemFromID(contact.EntryId, contact.StoreId);
-        ContactItem contactItem = item as ContactItem;
+        ContactItem contactItem = m_namespace.GetItemFromID(contact.EntryId, contact.StoreId) as ContactItem;
         result = IsContactFolderValid(contactItem, folder);
       }
       catch(Exception exc)

@@ -279,8 +279,7 @@ namespace DALTEDOR.Plugin
                 // screen behind the new contact window.
                 this.Close();
 
-                Microsoft.Office.Interop.Outlook.Application oApp;
-                oApp = new Microsoft.Office.Interop.Outlook.Application();
+                Microsoft.Office.Interop.Outlook.Application oApp = new Microsoft.Office.Interop.Outlook.Application();
                 Microsoft.Office.Interop.Outlook.NameSpace ns = oApp.GetNamespace("MAPI");
                 Microsoft.Office.Interop.Outlook.MAPIFolder ct = ns.GetDefaultFolder(Microsoft.Office.Interop.Outlook.OlDefaultFolders.olFolderContacts);
                 Microsoft.Office.Interop.Outlook.ContactItem ci = (Microsoft.Office.Interop.Outlook.ContactItem)oApp.CreateItem(Microsoft.Office.Interop.Outlook.OlItemType.olContactItem);
