@@ -24,7 +24,7 @@ namespace DALTEDOR.Plugin
         int m_interval;
         string m_number;
 
-        ILog s_logger = log4net.LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
+        private static ILog s_logger = log4net.LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
         #endregion
         private System.Windows.Forms.Button button1;
