@@ -57,16 +57,19 @@ namespace DALTEDOR.Plugin.Tests
             // Outlook, here the example host in a process of its own.
             string host = Path.Combine(Path.GetDirectoryName(defaultConfig), "..", "..", "..", "..", "example", "bin", "Debug", "net48", "OutlookHost.exe");
             string notAFolder = Path.GetTempFileName();
-            ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + host + "\"") { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
+            ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + host + "\"") { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
             start.EnvironmentVariables["XDG_CONFIG_HOME"] = notAFolder;
             try
             {
                 using (Process process = Process.Start(start))
                 {
+                    System.Threading.Tasks.Task<string> error = process.StandardError.ReadToEndAsync();
                     process.StandardInput.WriteLine("quit");
                     Assert.StartsWith("Commands:", process.StandardOutput.ReadToEnd());
                     Assert.True(process.WaitForExit(30000));
-                    Assert.Equal(0, process.ExitCode);
+                    // Mono itself at times fails in a WeakReference finalizer as the process ends;
+                    // only a failure of the add-in counts here.
+                    Assert.True(process.ExitCode == 0 || error.Result.Contains("WeakReference`1[T].Finalize"), error.Result);
                 }
             }
             finally
